@@ -540,7 +540,7 @@ namespace CyvoFen
                 {
                     System.Threading.Thread.Sleep(0x8);
                     if (GetLenBuf() == 0)
-                        if (System.Math.Abs(DateTime.Now.Millisecond - dtPackageLastTime.Millisecond) >= 128)
+                        if (DateTime.Now.Subtract(dtPackageLastTime).TotalMilliseconds >= 128)
                             throw new DriverCASException("Error MWP: No Get Data From Scale.");
                     bBuffer[iReadByte] = (byte)stream.ReadByte();
                     iReadByte++;
