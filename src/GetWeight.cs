@@ -115,7 +115,7 @@ namespace CyvoFen
         /// </summary>
         public void Reopen()
         {
-            if (IsRsConnected)
+            if (IsRsConnected || saveIP == "")
             {
                 Disconnect();
                 ConnectRS(savePort, saveBaundRate, (int)ScaleType);
@@ -136,6 +136,7 @@ namespace CyvoFen
         {
             savePort = port;
             saveBaundRate = baundRate;
+            saveIP = "";
 
             for (int i = 0; i <= retry; i++)
                 try
@@ -203,6 +204,8 @@ namespace CyvoFen
         /// </summary>
         public void ConnectTCP(IPEndPoint ip, ScaleType scaleType, int userTimeout)
         {
+            savePort = ip.Port;
+            saveIP = ip.Address.ToString();
             try
             {
                 Disconnect();
@@ -1030,7 +1033,7 @@ namespace CyvoFen
             return blRes;
         }
         /// <summary>
-        /// Read serial port data until a pause in the stream.
+        /// Read port data until a pause in the stream.
         /// </summary>
         private bool SerialRead(out byte[] abPassBuff, out int iPassReadBytes)
         {
@@ -1042,9 +1045,9 @@ namespace CyvoFen
             while (true)
             {
                 System.Threading.Thread.Sleep(0x0);
-                if (serialPort.BytesToRead > 0)
+                if (GetLenBuf() > 0)
                 {
-                    abBuff[iRBytes] = (byte)serialPort.ReadByte();
+                    abBuff[iRBytes] = (byte)stream.ReadByte();
                     if (iRBytes == abBuff.Length - 1)
                         break;
                     iRBytes++;

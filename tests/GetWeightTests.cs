@@ -92,19 +92,27 @@ namespace CyvoFen.Tests
             }
         }
 
-        [Fact]
-        public void DisconnectThenReopenReadsAgain()
+        [Theory]
+        [InlineData("tcp")]
+        [InlineData("endpoint")]
+        [InlineData("serial")]
+        public void DisconnectThenReopenReadsAgain(string link)
         {
             int port = Scale.FreePort();
-            using (new Scale("DB2_NEW 12.5 --tcp " + port))
+            using (new Scale("DB2_NEW 12.5 " + (link == "serial" ? "--serial COM79" : "--tcp " + port)))
             {
                 GetWeight scale = new GetWeight();
-                scale.ConnectTCP("127.0.0.1", port, (int)ScaleType.DB2_NEW);
-                Assert.True(scale.IsTcpConnected);
+                if (link == "tcp")
+                    scale.ConnectTCP("127.0.0.1", port, (int)ScaleType.DB2_NEW);
+                else if (link == "endpoint")
+                    scale.ConnectTCP(new IPEndPoint(IPAddress.Loopback, port), ScaleType.DB2_NEW, 1000);
+                else
+                    scale.ConnectRS(79, 9600, (int)ScaleType.DB2_NEW);
+                Assert.True(scale.IsConnected);
                 scale.Disconnect();
                 Assert.False(scale.IsConnected);
                 scale.Reopen();
-                Assert.True(scale.IsTcpConnected);
+                Assert.True(link == "serial" ? scale.IsRsConnected : scale.IsTcpConnected);
                 Assert.Equal(13.5, scale.Update());
             }
         }
@@ -128,7 +136,7 @@ namespace CyvoFen.Tests
         }
 
         [Fact]
-        public void Adh15OverSerialReadsGramWeightPlusOne()
+        public void Adh15OverSerialAndTcpReadsGramWeightPlusOne()
         {
             using (new Scale("ADH15 250 --unit g --serial COM77"))
             {
@@ -137,6 +145,13 @@ namespace CyvoFen.Tests
                 Assert.True(scale.IsRsConnected);
                 Assert.Equal(251, scale.Update());
                 Assert.Equal("g", scale.CurrentUnitsOfMeasure());
+            }
+            int port = Scale.FreePort();
+            using (new Scale("ADH15 250 --unit g --tcp " + port))
+            {
+                GetWeight scale = new GetWeight();
+                scale.ConnectTCP("127.0.0.1", port, (int)ScaleType.ADH15);
+                Assert.Equal(251, scale.Update());
             }
         }
 
