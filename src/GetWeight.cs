@@ -115,7 +115,7 @@ namespace CyvoFen
         /// </summary>
         public void Reopen()
         {
-            if (IsRsConnected || saveIP == "")
+            if (saveIP == "")
             {
                 Disconnect();
                 ConnectRS(savePort, saveBaundRate, (int)ScaleType);
